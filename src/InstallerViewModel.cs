@@ -165,22 +165,21 @@ public partial class InstallerViewModel : ObservableObject
         }
     }
 
-    // A total of 0 is a length the server didn't give.
+    // A total of 0 is a length the server didn't give: then only what has come and the speed show.
     private void ReportBytes(long done, long total, double seconds)
     {
         var speed = done / Math.Max(seconds, 0.001);
-        Progress = total > 0 ? done * 100.0 / total : 0;
-        Percent = total > 0 ? $"{Progress:0}%" : "";
-        ProgressDetail = total > 0 ? $"{Megabytes(done)} / {Megabytes(total)}" : Megabytes(done);
-        if (total > 0)
+        if (total <= 0)
         {
-            var left = TimeSpan.FromSeconds((total - done) / speed);
-            SpeedEta = $"{Megabytes(speed)}/s · {(int)left.TotalMinutes}:{left.Seconds:00}";
-        }
-        else
-        {
+            ProgressDetail = Megabytes(done);
             SpeedEta = $"{Megabytes(speed)}/s";
+            return;
         }
+        Progress = done * 100.0 / total;
+        Percent = $"{Progress:0}%";
+        ProgressDetail = $"{Megabytes(done)} / {Megabytes(total)}";
+        var left = TimeSpan.FromSeconds((total - done) / speed);
+        SpeedEta = $"{Megabytes(speed)}/s · {(int)left.TotalMinutes}:{left.Seconds:00}";
     }
 
     private void ReportFiles(int done, int total)
