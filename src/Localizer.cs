@@ -15,11 +15,11 @@ public static class Localizer
         // the class from loading.
         try
         {
-            var two = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
+            var language = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
             // Only the two-letter language is checked, so regional variants collapse together:
             // pt-BR and pt-PT both give "pt". Every other language, including the invariant
             // culture's "iv", gives "en".
-            return (two == "pt" || two == "es" || two == "fr" || two == "de" || two == "it") ? two : "en";
+            return (language == "pt" || language == "es" || language == "fr" || language == "de" || language == "it") ? language : "en";
         }
         catch { return "en"; }
     }
